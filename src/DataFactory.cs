@@ -450,7 +450,7 @@ namespace MELDADEX.Central.ObjectFactory
                 ms.Position = 0;
                 using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    zip.Read(buffer, 0, buffer.Length);
+                    zip.ReadExactly(buffer, 0, buffer.Length);
                 }
 
                 return Encoding.UTF8.GetString(buffer);
@@ -491,6 +491,8 @@ namespace MELDADEX.Central.ObjectFactory
         {
             var json = DecompressString(zippedString);
             var jsonObj = JsonConvert.DeserializeObject<RootOb>(json);
+            if (jsonObj != null && jsonObj.BusinessObject == null)
+                jsonObj = JsonConvert.DeserializeObject<RootOb>(JsonConvert.DeserializeObject<DataRootObject>(json).Data);
             return jsonObj;
         }
 
@@ -718,7 +720,7 @@ END");
             return string.Empty;
         }
 
-        public static string GetStringValue(Field recordField)
+        public static string GetStringValue(SchemaObjects.Deserialization.Field recordField)
         {
             object recordFieldValue = recordField?.Value;
             if (recordFieldValue == null)
@@ -1136,12 +1138,12 @@ END");
                                 if (CanProcessServerJob(isServerSide, recordField))
                                     continue;
                                 if (recordField.Name.ToUpper() == "ID")
-                                    fieldValue += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
+                                    fieldName += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
                                 fieldName += Environment.NewLine + "\t[" + recordField.Name + "]";
                                 if (!recordField.Equals(lastRecordField))
                                     fieldName += @",";
                                 if (recordField.Name.ToUpper() == "ID")
-                                    fieldValue += Environment.NewLine + "--# END SERVER JOBS ONLY-" + Environment.NewLine;
+                                    fieldName += Environment.NewLine + "--# END SERVER JOBS ONLY-" + Environment.NewLine;
 
                                 if (recordField.ForeignKey == null)
                                 {
@@ -1206,7 +1208,7 @@ END");
             return queriesList;
         }
 
-        private static bool CanProcessServerJob(bool isServerSide, Field recordField)
+        private static bool CanProcessServerJob(bool isServerSide, SchemaObjects.Deserialization.Field recordField)
         {
             if(!isServerSide && recordField.Name.ToUpper() == "ID" && recordField.Value != null && recordField.Value is long  && recordField.IsPK)
             {
