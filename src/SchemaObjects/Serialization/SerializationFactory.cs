@@ -140,6 +140,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                     Operation = (Deserialization.JobOperation) Enum.Parse(typeof (Deserialization.JobOperation), j.JobOperation.ToString()),
                     Table = j.Table,
                     EnforceQueryOrder = j.EnforceQueryOrder,                    
+                    BypassOperationIfNotExists = j.BypassOperationIfNotExists,
                     Record = new Deserialization.Record
                     {
                         Fields = new List<Deserialization.Field>()
@@ -508,12 +509,10 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                                     IsPK = ruleField.IsPK
                                                 });
                                             }
-                                            // The error names the parent rule's table, not the
-                                            // collection table.
                                             if (bypassMandatory) continue;
                                             if (!ruleField.IsMandatory) continue;
                                             throw new MissingJobFieldException(ruleField.Name +
-                                                                               " in " + jobRule.TableName +
+                                                                               " in " + ruleLinkedJob.TableName +
                                                                                " is mandatory and is missing");
                                         }
                                         if(jobField != null)
