@@ -28,7 +28,7 @@ namespace Stubs
             Task.Run(AcceptAsync);
         }
 
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        private int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         public string ConnectionString => $"Server=127.0.0.1,{Port};Database=StandIn;User ID=sa;Password=any;Encrypt=false;Pooling=false";
 
