@@ -671,6 +671,7 @@ END");
                 if (current.StartsWith("--# BEGIN GLOBAL CATALOG SYNCGUID"))
                 {
                     isStartReplaceRowToOtherStore = true;
+                    continue;
                 }
                 if (current.StartsWith("--# END GLOBAL CATALOG SYNCGUID"))
                 {

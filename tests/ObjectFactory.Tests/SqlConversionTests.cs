@@ -40,7 +40,7 @@ namespace ObjectFactory.Tests
             var bof = Make.Product(out var job, "O'Hara");
             var category = Guid.NewGuid();
             job.AddField("CategoryID", category);
-            job.Fields.Add(new MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization.Field { Name = "ID", Value = 9L, IsPK = true });
+            foreach (var j in new[] { job, job.Collections[0] }) j.Fields.Add(new MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization.Field { Name = "ID", Value = 9L, IsPK = true });
             var package = DataFactory.GetCompressed(bof, Guid.NewGuid());
 
             var server = DataFactory.GetSqlQuery(package, true);
@@ -80,6 +80,20 @@ namespace ObjectFactory.Tests
         }
 
         [Fact]
+        public void CollectionUpdateFindsItsRow()
+        {
+            var bof = Make.Update(out var job);
+            job.AddFind(job.SyncGuid);
+            var row = new SerializationJob("ProductPrice", MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization.JobOperation.update, Guid.NewGuid());
+            row.AddFind(row.SyncGuid);
+            row.AddFields(new System.Collections.Generic.Dictionary<string, object> { { "ID", 5L }, { "Amount", 2m } });
+            job.Collections.Add(row);
+            Assert.True(bof.ValidateAndImplement());
+            var sql = DataFactory.GetSqlQuery(DataFactory.GetCompressed(bof, Guid.NewGuid()), true);
+            Assert.Contains($"UPDATE [dbo].[ProductPrice] WITH (UPDLOCK) SET \n\t[Amount]+='2'\nWHERE [SyncGuid]=N'{row.SyncGuid}'", sql.Replace("\r", ""));
+        }
+
+        [Fact]
         public void CatalogsPrerequisitesAndServerJobsFollowTheSide()
         {
             var bof = Make.Product(out var job);
@@ -96,7 +110,7 @@ namespace ObjectFactory.Tests
             {
                 Assert.Contains($"SELECT CASE WHEN COUNT(1) > 0 THEN '' ELSE '{jobId}' END from [dbo].[Category] WITH (NOLOCK) where [SyncGuid]=N'{category}';", sql);
                 Assert.Contains($"BEGIN TRANSACTION IF EXISTS(SELECT 1 from [dbo].[Category] WITH (UPDLOCK) WHERE [SyncGuid] = N'{category}')", sql);
-                Assert.Contains($"{job.SyncGuid};Product", DataFactory.GetGcSyncGuid(sql));
+                Assert.Equal(new[] { $"{job.SyncGuid};Product" }, DataFactory.GetGcSyncGuid(sql));
             }
             Assert.Contains("[StoreId]=4 AND [TableName]=''Product''", server);
             Assert.Contains($"AND tes.SyncGuid = N'{category}'", server);

@@ -146,29 +146,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                         Fields = new List<Deserialization.Field>()
                     }
                 };
-                if (j.Find != null && j.Find.Any())
-                {
-                    if(job.Record.Find == null) { job.Record.Find = new List<Deserialization.RecordFind>(); }
-                    foreach (var jobFind in j.Find)
-                    {
-                        // A find with a Lookup emits only the lookup. Otherwise only the SyncGuid
-                        // is emitted.
-                        if (jobFind.Lookup == null)
-                        {
-                            job.Record.Find.Add(new Deserialization.RecordFind{SyncGuid = jobFind.SyncGuid});
-                        }
-                        else
-                        {
-                            job.Record.Find.Add(new Deserialization.RecordFind{Lookup = new Deserialization.RecordFindLookup
-                                {
-                                    FieldName = jobFind.Lookup.FieldName,
-                                    Return = jobFind.Lookup.Return,
-                                    TableName = jobFind.Lookup.TableName,
-                                    Value = jobFind.Lookup.Value
-                                }});   
-                        }
-                    }
-                }
+                AddRecordFind(j, job);
                 foreach (var f in j.Fields)
                 {
                     // A field holding a foreign key emits only Name and ForeignKey. Value, Type,
@@ -206,8 +184,6 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                 if (j.Collections != null)
                     foreach (var collection in j.Collections)
                     {
-                        // Collection rows carry no Find. Their plain fields carry only Name, Value
-                        // and Type, not IsPK or DeltaOperation.
                         var colJob = new Deserialization.Job
                         {
                             Operation = (Deserialization.JobOperation) Enum.Parse(typeof (Deserialization.JobOperation), collection.JobOperation.ToString()),
@@ -219,6 +195,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                             }
                         };
                         var job1 = colJob;
+                        AddRecordFind(collection, job1);
                         foreach (var f in collection.Fields)
                         {
                             if (f.ForeignValue == null)
@@ -227,7 +204,9 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                 {
                                     Name = f.Name,
                                     Value = f.Value,
-                                    Type = f.Type
+                                    IsPK = f.IsPK,
+                                    Type = f.Type,
+                                    DeltaOperation = f.DeltaOperation
                                 });
                             }
                             else
@@ -253,6 +232,36 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
 
             return DataFactory.Jsonify(bo,Newtonsoft.Json.Formatting.Indented);
 
+        }
+
+        /// <summary>
+        /// Carries a job's finds into its record, for a parent job and for each collection row.
+        /// </summary>
+        private static void AddRecordFind(Job j, Deserialization.Job job)
+        {
+            if (j.Find != null && j.Find.Any())
+            {
+                if(job.Record.Find == null) { job.Record.Find = new List<Deserialization.RecordFind>(); }
+                foreach (var jobFind in j.Find)
+                {
+                    // A find with a Lookup emits only the lookup. Otherwise only the SyncGuid
+                    // is emitted.
+                    if (jobFind.Lookup == null)
+                    {
+                        job.Record.Find.Add(new Deserialization.RecordFind{SyncGuid = jobFind.SyncGuid});
+                    }
+                    else
+                    {
+                        job.Record.Find.Add(new Deserialization.RecordFind{Lookup = new Deserialization.RecordFindLookup
+                            {
+                                FieldName = jobFind.Lookup.FieldName,
+                                Return = jobFind.Lookup.Return,
+                                TableName = jobFind.Lookup.TableName,
+                                Value = jobFind.Lookup.Value
+                            }});   
+                    }
+                }
+            }
         }
 
         /// <summary>
