@@ -82,9 +82,11 @@ namespace ObjectFactory.Tests
 
             var update = Make.Update(out var job);
             job.AddFind(job.SyncGuid);
+            sql.Answer($"FROM [GlobalCatalog] WHERE [IsActive] = 1 AND [TableName] = 'Product' AND [SyncGuid] = '{job.SyncGuid}'", new[] { "StoreId" }, new object[] { 3 }, new object[] { 9 });
             await DataFactory.AddJobToHolder(update, guid, Destination.GlobalCatalog);
-            Assert.Equal($"SELECT [StoreId] FROM [GlobalCatalog] WHERE [IsActive] = 1 AND [TableName] = 'Product' AND [SyncGuid] = '{job.SyncGuid}'", sql.Statements[3]);
-            Assert.Equal(4, sql.Statements.Count);
+            Assert.Equal(5, sql.Statements.Count);
+            Assert.Equal(2, Regex.Matches(sql.Statements[4], @"INSERT INTO \[dbo\]\.\[CentralHolderUpstream\]").Count);
+            Assert.Matches(@"VALUES \(3, GETDATE\(\)[\s\S]*VALUES \(9, GETDATE\(\)", sql.Statements[4]);
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => DataFactory.AddJobToHolder(Make.Product(out _), guid, Destination.Central));
         }
@@ -135,15 +137,18 @@ namespace ObjectFactory.Tests
         }
 
         [Fact]
-        public void StoreDatabaseChecksReadNothing()
+        public void StoreDatabaseChecksReadTheirRows()
         {
-            using var sql = Start(1);
-            Assert.False(DataFactory.IsClientDatabaseReady(sql.ConnectionString));
-            var model = DataFactory.GetMELDADEXCentralModel(sql.ConnectionString);
-            Assert.False(model.CentralMode);
-            Assert.Null(model.ServerURL);
-            Assert.Contains("OBJECT_ID('dbo.[CentralHolderClient]')", sql.Statements[0]);
-            Assert.Contains("FROM CONFIGURATIONEXT", sql.Statements[1]);
+            foreach (var ready in new[] { true, false })
+            {
+                using var sql = new SqlServerStandIn();
+                sql.Answer("OBJECT_ID('dbo.[CentralHolderClient]')", new[] { "" }, new object[] { ready });
+                sql.Answer("FROM CONFIGURATIONEXT", new[] { "ServerURL", "CentralMode" }, new object[] { "http://central.test/", ready ? "1" : "0" });
+                Assert.Equal(ready, DataFactory.IsClientDatabaseReady(sql.ConnectionString));
+                var model = DataFactory.GetMELDADEXCentralModel(sql.ConnectionString);
+                Assert.Equal(ready, model.CentralMode);
+                Assert.Equal("http://central.test/", model.ServerURL);
+            }
         }
 
         [Fact]
@@ -156,8 +161,13 @@ namespace ObjectFactory.Tests
             Assert.ThrowsAny<Exception>(() => SqlJobBuilder.Instance.Build("Rules/Empty.xml", "Product", Guid.NewGuid(), null));
 
             var guid = Guid.NewGuid();
+            var category = Guid.NewGuid();
+            sql.Answer("SELECT TOP (1) A.[ID], A.[Price], (SELECT [SyncGuid] FROM [Category] WHERE [AutoID] = A.[CategoryID]) AS [CategoryID] FROM [Product]",
+                new[] { "ID", "Price", "CategoryID" }, new object[] { 5L, 2.50m, category });
             var built = SqlJobBuilder.Instance.Build(Make.Rules, "Product", guid, null);
-            Assert.Equal(new[] { JobOperation.delete, JobOperation.insert }, built.Jobs.Select(j => j.JobOperation));
+            Assert.Equal(new[] { JobOperation.update, JobOperation.delete, JobOperation.insert }, built.Jobs.Select(j => j.JobOperation));
+            Assert.Equal(new object[] { 5L, 2.50m, category }, built.Jobs[0].Fields.Select(f => f.Value));
+            Assert.Equal(guid, Assert.Single(built.Jobs[0].Find).SyncGuid);
             Assert.Equal(3, sql.Statements.Count);
             Assert.All(sql.Statements, s => Assert.EndsWith($"FROM [Product] AS A WHERE [SyncGuid] = '{guid}'", s));
 
@@ -167,32 +177,44 @@ namespace ObjectFactory.Tests
             var factory = new SerializationFactory(Make.Rules);
             Assert.Same(factory, SqlJobBuilder.Instance.FastBuild(factory, new Dictionary<string, List<Guid>> { { "Product", new List<Guid> { guid, guid } } }, transaction));
             transaction.Commit();
+            var update = factory.Jobs.First(j => j.JobOperation == JobOperation.update);
+            Assert.Equal(new object[] { 5L, 2.50m, category }, update.Fields.Select(f => f.Value));
+            Assert.Equal(guid, Assert.Single(update.Find).SyncGuid);
             Assert.Equal(9, sql.Statements.Count);
             Assert.All(sql.Statements.Skip(3), s => Assert.EndsWith("WHERE [SyncGuid] = @entitySyncGuid", s));
         }
 
         [Fact]
-        public void SyncGuidOfAMissingRowIsEmpty()
+        public void SyncGuidComesFromItsRow()
         {
             using var sql = Start(1);
-            Assert.Equal(Guid.Empty, SyncGuidHelpers.GetSyncGuidFromId(sql.ConnectionString, "Product", "ID", 5));
-            Assert.Equal("SELECT [SyncGUID] FROM [dbo].[Product] WHERE [ID]=@id", Assert.Single(sql.Statements));
+            var guid = Guid.NewGuid();
+            sql.Answer("FROM [dbo].[Product] WHERE", new[] { "SyncGUID" }, new object[] { guid });
+            Assert.Equal(guid, SyncGuidHelpers.GetSyncGuidFromId(sql.ConnectionString, "Product", "ID", 5));
+            Assert.Equal(Guid.Empty, SyncGuidHelpers.GetSyncGuidFromId(sql.ConnectionString, "Store", "ID", 5));
+            Assert.Equal("SELECT [SyncGUID] FROM [dbo].[Product] WHERE [ID]=@id", sql.Statements[0]);
         }
 
         private class Row
         {
             public int Id { get; set; }
+            public ulong Version { get; set; }
+            public int? Group { get; set; }
         }
 
         [Fact]
         public async Task DataHelpersRunTheirCommands()
         {
             using var sql = Start(1);
-            Assert.Empty(await DataHelpers.Map<Row>(sql.ConnectionString, "SELECT Id FROM Store"));
+            sql.Answer("FROM Store", new[] { "ID", "Version", "Group" }, new object[] { 4, new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD1 }, null }, new object[] { 6, new byte[8], 2 });
+            var rows = await DataHelpers.Map<Row>(sql.ConnectionString, "SELECT * FROM Store");
+            Assert.Equal(new[] { (4, 2001UL, (int?)null), (6, 0UL, 2) }, rows.Select(r => (r.Id, r.Version, r.Group)));
+            Assert.Empty(await DataHelpers.Map<Row>(sql.ConnectionString, "SELECT * FROM Product"));
+            Assert.Equal(4, await DataHelpers.ExecuteScalarAsync(sql.ConnectionString, "SELECT Id FROM Store"));
             Assert.Null(await DataHelpers.ExecuteScalarAsync(sql.ConnectionString, "SELECT 1"));
             Assert.Equal(-1, DataHelpers.ExecuteNonQuery(sql.ConnectionString, new SqlCommand("DELETE Store")));
-            Assert.Empty(DataHelpers.ExecuteQuery<int>(sql.ConnectionString, new SqlCommand("SELECT Id FROM Store")));
-            Assert.Equal(new[] { "SELECT Id FROM Store", "SELECT 1", "DELETE Store", "SELECT Id FROM Store" }, sql.Statements);
+            Assert.Equal(new[] { 4, 6 }, DataHelpers.ExecuteQuery<int>(sql.ConnectionString, new SqlCommand("SELECT Id FROM Store")));
+            Assert.Equal(new[] { 4, 6 }, await DataHelpers.QueryAsync<int>(sql.ConnectionString, "SELECT Id FROM Store"));
             Assert.Throws<ArgumentNullException>(() => DataHelpers.ExecuteNonQuery(sql.ConnectionString, null));
 
             Assert.Equal(2001UL, DataHelpers.TimeStampToULong(new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD1 }));
