@@ -146,38 +146,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                         Fields = new List<Deserialization.Field>()
                     }
                 };
-                AddRecordFind(j, job);
-                foreach (var f in j.Fields)
-                {
-                    // A field holding a foreign key emits only Name and ForeignKey. Value, Type,
-                    // IsPK and DeltaOperation are not written for it.
-                    if (f.ForeignValue == null)
-                    {
-                        job.Record.Fields.Add(new Deserialization.Field
-                        {
-                            Name = f.Name,
-                            Value = f.Value,
-                            IsPK = f.IsPK,
-                            Type = f.Type,
-                            DeltaOperation = f.DeltaOperation
-                        });
-                    }
-                    else
-                    {
-                        var recordField = new Deserialization.Field
-                        {
-                            Name = f.Name,
-                            ForeignKey = new Deserialization.ForeignValue
-                            {
-                                Return = f.ForeignValue.Return,
-                                TableName = f.ForeignValue.TableName,
-                                FieldName = f.ForeignValue.FieldName,
-                                FieldValue = f.ForeignValue.FieldValue
-                            }
-                        };
-                        job.Record.Fields.Add(recordField);
-                    }
-                }
+                AddRecord(j, job);
                 // The parent is added before its collection rows, so each parent precedes its
                 // linked jobs in JobList.
                 bo.SyncJob.Jobs.JobList.Add(job);
@@ -195,36 +164,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                             }
                         };
                         var job1 = colJob;
-                        AddRecordFind(collection, job1);
-                        foreach (var f in collection.Fields)
-                        {
-                            if (f.ForeignValue == null)
-                            {
-                                job1.Record.Fields.Add(new Deserialization.Field
-                                {
-                                    Name = f.Name,
-                                    Value = f.Value,
-                                    IsPK = f.IsPK,
-                                    Type = f.Type,
-                                    DeltaOperation = f.DeltaOperation
-                                });
-                            }
-                            else
-                            {
-                                var recordField = new Deserialization.Field
-                                {
-                                    Name = f.Name,
-                                    ForeignKey = new Deserialization.ForeignValue
-                                    {
-                                        Return = f.ForeignValue.Return,
-                                        TableName = f.ForeignValue.TableName,
-                                        FieldName = f.ForeignValue.FieldName,
-                                        FieldValue = f.ForeignValue.FieldValue
-                                    }
-                                };
-                                job1.Record.Fields.Add(recordField);
-                            }
-                        }
+                        AddRecord(collection, job1);
                         
                         bo.SyncJob.Jobs.JobList.Add(job1);
                     }
@@ -235,9 +175,10 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
         }
 
         /// <summary>
-        /// Carries a job's finds into its record, for a parent job and for each collection row.
+        /// Carries a job's finds and fields into its record, for a parent job and for each
+        /// collection row.
         /// </summary>
-        private static void AddRecordFind(Job j, Deserialization.Job job)
+        private static void AddRecord(Job j, Deserialization.Job job)
         {
             if (j.Find != null && j.Find.Any())
             {
@@ -260,6 +201,37 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                 Value = jobFind.Lookup.Value
                             }});   
                     }
+                }
+            }
+            foreach (var f in j.Fields)
+            {
+                // A field holding a foreign key emits only Name and ForeignKey. Value, Type,
+                // IsPK and DeltaOperation are not written for it.
+                if (f.ForeignValue == null)
+                {
+                    job.Record.Fields.Add(new Deserialization.Field
+                    {
+                        Name = f.Name,
+                        Value = f.Value,
+                        IsPK = f.IsPK,
+                        Type = f.Type,
+                        DeltaOperation = f.DeltaOperation
+                    });
+                }
+                else
+                {
+                    var recordField = new Deserialization.Field
+                    {
+                        Name = f.Name,
+                        ForeignKey = new Deserialization.ForeignValue
+                        {
+                            Return = f.ForeignValue.Return,
+                            TableName = f.ForeignValue.TableName,
+                            FieldName = f.ForeignValue.FieldName,
+                            FieldValue = f.ForeignValue.FieldValue
+                        }
+                    };
+                    job.Record.Fields.Add(recordField);
                 }
             }
         }
