@@ -286,7 +286,8 @@ END;";
 
         /// <summary>
         /// The existence check has no xtype filter, so any object with this name counts. On an
-        /// existing table, WorksheetRecordID2 is added with default 0, so existing rows get 0.
+        /// existing table, StoreID and WorksheetRecordID2 are added with default 0, so existing
+        /// rows get 0.
         /// </summary>
         public static string WorksheetStoreJob = @"IF NOT EXISTS (select * from sysobjects where name='WorksheetStoreJob')
 CREATE TABLE [dbo].[WorksheetStoreJob](
@@ -297,6 +298,7 @@ CREATE TABLE [dbo].[WorksheetStoreJob](
     [JobSyncGuid] [uniqueidentifier] NOT NULL DEFAULT '00000000-0000-0000-0000-000000000000',
     [Status] [int] NOT NULL DEFAULT 0,
 	[StoreID] [int] NOT NULL,
+	[WorksheetRecordID2] [int] NOT NULL DEFAULT 0,
     CONSTRAINT [PK_WorksheetStoreJob] PRIMARY KEY NONCLUSTERED 
 (
 	[ID] ASC
@@ -312,7 +314,7 @@ BEGIN
         AND COLUMN_NAME = 'StoreID')
     BEGIN
       ALTER TABLE WorksheetStoreJob
-        ADD [StoreID] [int] NOT NULL
+        ADD [StoreID] [int] NOT NULL DEFAULT(0)
     END
     IF NOT EXISTS(
       SELECT *
