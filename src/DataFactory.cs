@@ -73,7 +73,7 @@ namespace MELDADEX.Central.ObjectFactory
             return true;
         }
 
-        public static async void AddToDependentHolder(string compressedString, Guid syncGuid, Guid originalParentSyncGuid)
+        public static async Task AddToDependentHolder(string compressedString, Guid syncGuid, Guid originalParentSyncGuid)
         {
             var query = $@"INSERT INTO [dbo].[DependentsHolder]([SyncGuid],[NotifiedServer],[Acknowledged],[SentToServer],[Job], [OriginalParentSyncGuid])VALUES(N'{syncGuid}',0,0,0,'{compressedString}', N'{originalParentSyncGuid}');";
             await DataHelpers.ExecuteNonQueryAsync(ConnectionString, query);
@@ -551,7 +551,7 @@ namespace MELDADEX.Central.ObjectFactory
             if (rootObject.BusinessObject.SyncJob.Jobs.Prerequisites != null)
             {
                 foreach (var preTable in rootObject.BusinessObject.SyncJob.Jobs.Prerequisites)
-                    definedQuery.Add("SELECT CASE WHEN COUNT(1) > 0 THEN '' ELSE '" + preTable.HolderJobSyncGuid + "' END from [dbo].[" + preTable.TableName + "] WITH (NOLOCK) where [" + preTable.Find.Field + "]=N'" + preTable.Find.Value + "';" + Environment.NewLine);
+                    definedQuery.Add("SELECT CASE WHEN COUNT(1) > 0 THEN '' ELSE '" + preTable.HolderJobSyncGuid + "' END from [dbo].[" + preTable.TableName + "] WITH (NOLOCK) where [" + preTable.Find.Field + "]=N'" + GetStringValue(preTable.Find.Value) + "';" + Environment.NewLine);
                 currentPreTable = rootObject.BusinessObject.SyncJob.Jobs.Prerequisites.FirstOrDefault(o => o.HolderJobSyncGuid == rootObject.BusinessObject.SyncJob.JobId.ToString());
             }
             if (rootObject.BusinessObject.SyncJob.Jobs.ServerOnlyJobsPre != null & isServerSide)
@@ -717,8 +717,8 @@ END");
             }
             catch (Exception)
             {
+                throw;
             }
-            return string.Empty;
         }
 
         public static string GetStringValue(SchemaObjects.Deserialization.Field recordField)
@@ -826,11 +826,11 @@ END");
                                     }
                                     else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                                     {
-                                        conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT ISNULL(MAX(" + find.Lookup.Return + "),0) FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                        conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT ISNULL(MAX(" + find.Lookup.Return + "),0) FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                                     }
                                     else
                                     {
-                                        conditionQuery += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                        conditionQuery += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                                     }
                                 }
                                     query += "BEGIN TRANSACTION " + Environment.NewLine +
@@ -849,11 +849,11 @@ END");
                                 }
                                 else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                                 {
-                                    query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                    query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                                 }
                                 else
                                 {
-                                    query += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                    query += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                                 }
                             }
                             if (job.BypassOperationIfNotExists)
@@ -886,11 +886,11 @@ END");
                                 }
                                 else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                                 {
-                                    conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                    conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                                 }
                                 else
                                 {
-                                    conditionQuery += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                    conditionQuery += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                                 }
                             }
                             query +=
@@ -927,7 +927,7 @@ END");
                             else
                             {
                                 query += Environment.NewLine + "\t\t[" + recordField.Name + "]" + fieldOperation + "(SELECT ISNULL(MAX("
-                                    + recordField.ForeignKey.Return.ToForeignKeyConverted(isServerSide) + "), 0) FROM [dbo].[" + recordField.ForeignKey.TableName + "] WHERE [" + recordField.ForeignKey.FieldName + "]=N'" + recordField.ForeignKey.FieldValue + "')";
+                                    + recordField.ForeignKey.Return.ToForeignKeyConverted(isServerSide) + "), 0) FROM [dbo].[" + recordField.ForeignKey.TableName + "] WHERE [" + recordField.ForeignKey.FieldName + "]=N'" + GetStringValue(recordField.ForeignKey.FieldValue) + "')";
                                 if (!recordField.Equals(lastRecordField))
                                     query += @",";
                             }
@@ -944,11 +944,11 @@ END");
                             }
                             else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                             {
-                                query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1(" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                             }
                             else
                             {
-                                query += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                query += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                             }
                         }
                         if (job.BypassOperationIfNotExists)
@@ -981,11 +981,11 @@ END");
                                     }
                                     else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                                     {
-                                        conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT ISNULL(MAX(" + find.Lookup.Return + "),0) FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                        conditionQuery += " [" + find.Lookup.FieldName + "]=(SELECT ISNULL(MAX(" + find.Lookup.Return + "),0) FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                                     }
                                     else
                                     {
-                                        conditionQuery += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                        conditionQuery += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                                     }
                                 }
                                 query +=
@@ -1028,7 +1028,7 @@ END");
                                              "),0) FROM [dbo].[" +
                                              recordField.ForeignKey.TableName + "] WHERE [" +
                                              recordField.ForeignKey.FieldName + "]=N'" +
-                                             recordField.ForeignKey.FieldValue + "')";
+                                             GetStringValue(recordField.ForeignKey.FieldValue) + "')";
                                     if (!recordField.Equals(lastRecordField))
                                         query += @",";
                                 }
@@ -1045,11 +1045,11 @@ END");
                                 }
                                 else if (!string.IsNullOrWhiteSpace(find.Lookup.Return) && !string.IsNullOrWhiteSpace(find.Lookup.TableName))
                                 {
-                                    query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1 (" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + find.Lookup.Value + "')";
+                                    query += " [" + find.Lookup.FieldName + "]=(SELECT TOP 1 (" + find.Lookup.Return + ") FROM [dbo].[" + find.Lookup.TableName + "] WHERE [SyncGUID]=N'" + GetStringValue(find.Lookup.Value) + "')";
                                 }
                                 else
                                 {
-                                    query += " [" + find.Lookup.FieldName + "]='" + find.Lookup.Value + "'";
+                                    query += " [" + find.Lookup.FieldName + "]='" + GetStringValue(find.Lookup.Value) + "'";
                                 }
                             }
                             if (job.BypassOperationIfNotExists)
@@ -1087,7 +1087,7 @@ END");
                             if (recordField.ForeignKey == null)
                             {
                                 if (recordField.Name.ToUpper() == "SYNCGUID")
-                                    syncGuid = recordField.Value.ToString();
+                                    syncGuid = GetStringValue(recordField.Value.ToString());
 
                                 if (recordField.Name.ToUpper() == "ID")
                                     fieldValue += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
@@ -1110,7 +1110,7 @@ END");
                                 fieldValue += Environment.NewLine + "\t\t(SELECT ISNULL(MAX(" + recordField.ForeignKey.Return.ToForeignKeyConverted(isServerSide)
                                                 + "),0) FROM [dbo].[" + recordField.ForeignKey.TableName +
                                               "] WHERE [" + recordField.ForeignKey.FieldName + "]=N'" +
-                                              recordField.ForeignKey.FieldValue + "')";
+                                              GetStringValue(recordField.ForeignKey.FieldValue) + "')";
                                 if (!recordField.Equals(lastRecordField))
                                     fieldValue += @",";
                             }
@@ -1149,7 +1149,7 @@ END");
                                 if (recordField.ForeignKey == null)
                                 {
                                     if (recordField.Name.ToUpper() == "SYNCGUID")
-                                        syncGuid = recordField.Value.ToString();
+                                        syncGuid = GetStringValue(recordField.Value.ToString());
 
                                     if (recordField.Name.ToUpper() == "ID")
                                         fieldValue += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
@@ -1172,7 +1172,7 @@ END");
                                     fieldValue += Environment.NewLine + "\t\t(SELECT ISNULL(MAX(" + recordField.ForeignKey.Return.ToForeignKeyConverted(isServerSide)
                                                     + "),0) FROM [dbo].[" + recordField.ForeignKey.TableName +
                                                   "] WHERE [" + recordField.ForeignKey.FieldName + "]=N'" +
-                                                  recordField.ForeignKey.FieldValue + "')";
+                                                  GetStringValue(recordField.ForeignKey.FieldValue) + "')";
                                     if (!recordField.Equals(lastRecordField))
                                         fieldValue += @",";
                                 }
@@ -1201,7 +1201,7 @@ END");
                         @"BEGIN TRANSACTION IF EXISTS(SELECT 1 from [dbo].[" + prerequisite.TableName +
                         "] WITH (UPDLOCK) WHERE [" +
                         prerequisite.Find.Field +
-                        "] = N'" + prerequisite.Find.Value + "')" + Environment.NewLine + " COMMIT TRANSACTION");
+                        "] = N'" + GetStringValue(prerequisite.Find.Value) + "')" + Environment.NewLine + " COMMIT TRANSACTION");
                 }
                 queriesList.Insert(0, @"BEGIN" + Environment.NewLine);
                 queriesList.Add(@"END");

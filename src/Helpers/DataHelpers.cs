@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -17,9 +18,9 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
     {
         /// <summary>
         /// Cache of each mapped type's writable properties. It is filled on the first Map call for
-        /// a type and never cleared.
+        /// a type and never cleared. Concurrent, as Map may run on several threads at once.
         /// </summary>
-        private static Dictionary<Type, List<PropertyInfo>> propertyDict = new Dictionary<Type, List<PropertyInfo>>();
+        private static ConcurrentDictionary<Type, List<PropertyInfo>> propertyDict = new ConcurrentDictionary<Type, List<PropertyInfo>>();
 
         public static async Task<int> ExecuteNonQueryAsync(string connectionString, string query)
         {
@@ -115,7 +116,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
                 catch (Exception)
                 {
-                    // ignored
+                    throw;
                 }
 
                 finally
@@ -169,7 +170,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
                 catch (Exception)
                 {
-                    // ignored
+                    throw;
                 }
 
                 finally
@@ -400,7 +401,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
         /// <summary>
         /// Converts a value to a type, unwrapping Nullable&lt;T&gt; first. For a nullable target,
-        /// null returns null.
+        /// null returns null. An enum target takes the member of that number.
         /// </summary>
         private static object ChangeType(object value, Type conversion)
         {
@@ -414,6 +415,9 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
                 t = Nullable.GetUnderlyingType(t);
             }
+
+            if (t.IsEnum)
+                return Enum.ToObject(t, value);
 
             return Convert.ChangeType(value, t);
         }

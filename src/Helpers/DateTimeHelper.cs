@@ -1,11 +1,13 @@
 using System;
+using System.Globalization;
 
 namespace MELDADEX.Central.ObjectFactory.Helpers
 {
     public static class DateTimeHelper
     {
         /// <summary>
-        /// 24-hour clock. Fractional seconds and any offset are dropped.
+        /// 24-hour clock, Gregorian calendar and ':' separators whatever the thread culture.
+        /// Fractional seconds and any offset are dropped.
         /// </summary>
         private static string SQLDateTimeFormatInfo = "yyyy-MM-dd HH:mm:ss";
 
@@ -16,7 +18,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         /// <returns>New format</returns>
         public static string ToSQLDateTime(this DateTime source)
         {
-            return source.ToString(SQLDateTimeFormatInfo);
+            return source.ToString(SQLDateTimeFormatInfo, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -16,9 +16,9 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         /// <returns>New format</returns>
         public static string ToSQLString(this double source)
         {
-            // "f" uses NumberDecimalDigits, which is 2 for a new NumberFormatInfo. For example,
-            // 3.14159 becomes "3.14".
-            return string.Format(SQLDecimalFormatInfo, "{0:f}", source);
+            // Up to ten decimals, with trailing zeros dropped and no grouping, as for a decimal. For
+            // example, 3.14159 stays "3.14159".
+            return string.Format(SQLDecimalFormatInfo, "{0:0.##########}", source);
         }
 
         /// <summary>

@@ -47,17 +47,23 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
             if (transaction != null) conn = transaction.Connection;
             else conn.Open();
 
-            // OrderBy is stable, so rules with equal EnforceQueryOrder keep their rule-file order.
-            foreach (var jobRule in serialization.BusinessObjectRules.JobsRule.Job.OrderBy(o => o.EnforceQueryOrder))
+            try
             {
-                if (!entitiesSyncGuid.ContainsKey(jobRule.TableName)) continue;
-                foreach (var entitySyncGuid in entitiesSyncGuid[jobRule.TableName])
+                // OrderBy is stable, so rules with equal EnforceQueryOrder keep their rule-file order.
+                foreach (var jobRule in serialization.BusinessObjectRules.JobsRule.Job.OrderBy(o => o.EnforceQueryOrder))
                 {
-                    Job job = this.BuildJob(conn, transaction, jobRule, entitySyncGuid);
-                    if (job != null) serialization.Jobs.Add(job);
+                    if (!entitiesSyncGuid.ContainsKey(jobRule.TableName)) continue;
+                    foreach (var entitySyncGuid in entitiesSyncGuid[jobRule.TableName])
+                    {
+                        Job job = this.BuildJob(conn, transaction, jobRule, entitySyncGuid);
+                        if (job != null) serialization.Jobs.Add(job);
+                    }
                 }
             }
-            if (transaction == null) conn.Close();
+            finally
+            {
+                if (transaction == null) conn.Close();
+            }
             return serialization;
         }
 

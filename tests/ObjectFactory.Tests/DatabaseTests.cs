@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using MELDADEX.Central.ObjectFactory;
 using MELDADEX.Central.ObjectFactory.Helpers;
@@ -97,8 +96,8 @@ namespace ObjectFactory.Tests
             using var sql = Start(0);
             var package = DataFactory.CompressString("job");
             await DataFactory.AddToServerDependentHolder(package, Guid.NewGuid(), Guid.NewGuid());
-            DataFactory.AddToDependentHolder(package, Guid.NewGuid(), Guid.NewGuid());
-            Assert.True(SpinWait.SpinUntil(() => sql.Statements.Count == 2, 10000));
+            await DataFactory.AddToDependentHolder(package, Guid.NewGuid(), Guid.NewGuid());
+            Assert.Equal(2, sql.Statements.Count);
             Assert.All(sql.Statements, s => Assert.Contains($"INSERT INTO [dbo].[DependentsHolder]", s));
             AssertColumnsIn(SQLScripts.DependentsHolder, sql.Statements[0], "[dbo].[DependentsHolder]");
             AssertColumnsIn(SQLScripts.CentralHolderClient, sql.Statements[1], "[dbo].[DependentsHolder]");
@@ -162,7 +161,7 @@ namespace ObjectFactory.Tests
 
             var guid = Guid.NewGuid();
             var category = Guid.NewGuid();
-            sql.Answer("SELECT TOP (1) A.[ID], A.[Price], (SELECT [SyncGuid] FROM [Category] WHERE [AutoID] = A.[CategoryID]) AS [CategoryID] FROM [Product]",
+            sql.Answer("SELECT TOP (1) A.[ID], A.[Price], (SELECT [SyncGuid] FROM [Category] WHERE [AutoID] = A.[CategoryID]) AS [CategoryID],",
                 new[] { "ID", "Price", "CategoryID" }, new object[] { 5L, 2.50m, category });
             var built = SqlJobBuilder.Instance.Build(Make.Rules, "Product", guid, null);
             Assert.Equal(new[] { JobOperation.update, JobOperation.delete, JobOperation.insert }, built.Jobs.Select(j => j.JobOperation));
@@ -200,15 +199,16 @@ namespace ObjectFactory.Tests
             public int Id { get; set; }
             public ulong Version { get; set; }
             public int? Group { get; set; }
+            public DayOfWeek? Day { get; set; }
         }
 
         [Fact]
         public async Task DataHelpersRunTheirCommands()
         {
             using var sql = Start(1);
-            sql.Answer("FROM Store", new[] { "ID", "Version", "Group" }, new object[] { 4, new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD1 }, null }, new object[] { 6, new byte[8], 2 });
+            sql.Answer("FROM Store", new[] { "ID", "Version", "Group", "Day" }, new object[] { 4, new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD1 }, null, 3 }, new object[] { 6, new byte[8], 2, null });
             var rows = await DataHelpers.Map<Row>(sql.ConnectionString, "SELECT * FROM Store");
-            Assert.Equal(new[] { (4, 2001UL, (int?)null), (6, 0UL, 2) }, rows.Select(r => (r.Id, r.Version, r.Group)));
+            Assert.Equal(new[] { (4, 2001UL, (int?)null, (DayOfWeek?)DayOfWeek.Wednesday), (6, 0UL, 2, null) }, rows.Select(r => (r.Id, r.Version, r.Group, r.Day)));
             Assert.Empty(await DataHelpers.Map<Row>(sql.ConnectionString, "SELECT * FROM Product"));
             Assert.Equal(4, await DataHelpers.ExecuteScalarAsync(sql.ConnectionString, "SELECT Id FROM Store"));
             Assert.Null(await DataHelpers.ExecuteScalarAsync(sql.ConnectionString, "SELECT 1"));
@@ -216,6 +216,8 @@ namespace ObjectFactory.Tests
             Assert.Equal(new[] { 4, 6 }, DataHelpers.ExecuteQuery<int>(sql.ConnectionString, new SqlCommand("SELECT Id FROM Store")));
             Assert.Equal(new[] { 4, 6 }, await DataHelpers.QueryAsync<int>(sql.ConnectionString, "SELECT Id FROM Store"));
             Assert.Throws<ArgumentNullException>(() => DataHelpers.ExecuteNonQuery(sql.ConnectionString, null));
+            Assert.Throws<InvalidOperationException>(() => DataHelpers.ExecuteNonQuery(sql.ConnectionString, new SqlCommand()));
+            Assert.Throws<InvalidCastException>(() => DataHelpers.ExecuteQuery<Guid>(sql.ConnectionString, new SqlCommand("SELECT Id FROM Store")));
 
             Assert.Equal(2001UL, DataHelpers.TimeStampToULong(new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD1 }));
             Assert.Equal(0UL, DataHelpers.TimeStampToULong(null));

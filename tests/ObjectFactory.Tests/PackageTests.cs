@@ -72,6 +72,7 @@ namespace ObjectFactory.Tests
             Assert.Equal("3", (string)rowFields["Store"]["Value"]);
             Assert.Equal(job.SyncGuid.ToString(), (string)rowFields["ProductID"]["ForeignKey"]["FieldValue"]);
             Assert.Equal("Product", (string)rowFields["ProductID"]["ForeignKey"]["TableName"]);
+            Assert.False(rowFields.ContainsKey("CurrencyID"));
         }
 
         [Fact]

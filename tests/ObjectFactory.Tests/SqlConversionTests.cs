@@ -32,6 +32,7 @@ namespace ObjectFactory.Tests
             Assert.Equal("*", DataFactory.GetDestination(DataFactory.GetCompressed(bof, guid)));
             Assert.Equal("*", DataFactory.GetDestination(DataFactory.CompressString(bof.GenerateJson(guid))));
             Assert.Equal("", DataFactory.GetDestination(DataFactory.GetCompressed(new SerializationFactory(Make.Rules), guid)));
+            Assert.Throws<MELDADEX.Central.ObjectFactory.Exceptions.MissingJobFieldException>(() => DataFactory.GetCompressed(Make.Product(out _, name: null), guid));
         }
 
         [Fact]
@@ -62,21 +63,23 @@ namespace ObjectFactory.Tests
         public void UpdateAndDeleteBecomeTSql()
         {
             var bof = Make.Update(out var job);
-            job.AddFind("Code", "AutoID", "Category", "A1");
-            job.AddFields(new System.Collections.Generic.Dictionary<string, object> { { "Price", 2m }, { "Note", null } });
+            job.AddFind("Code", "AutoID", "Category", "A'1");
+            job.AddFields(new System.Collections.Generic.Dictionary<string, object> { { "Price", 2m }, { "Note", null }, { "SupplierID", "O'Neil" } });
             var update = DataFactory.GetSqlQuery(DataFactory.GetCompressed(bof, Guid.NewGuid()), true);
-            Assert.Contains("IF EXISTS(SELECT 1 FROM [dbo].[Product] WITH (UPDLOCK)  WHERE  [Code]=(SELECT TOP 1(AutoID) FROM [dbo].[Category] WHERE [SyncGUID]=N'A1'))", update);
+            Assert.Contains("IF EXISTS(SELECT 1 FROM [dbo].[Product] WITH (UPDLOCK)  WHERE  [Code]=(SELECT TOP 1(AutoID) FROM [dbo].[Category] WHERE [SyncGUID]=N'A''1'))", update);
             Assert.Contains("UPDATE [dbo].[Product] WITH (UPDLOCK) SET ", update);
             Assert.Contains("[Price]+='2'", update);
             Assert.Contains("[Note]=NULL", update);
+            Assert.Contains("[SupplierID]=(SELECT ISNULL(MAX(AutoID), 0) FROM [dbo].[Supplier] WHERE [Code]=N'O''Neil')", update);
 
             bof = new SerializationFactory(Make.Rules);
             var delete = new SerializationJob("Product", MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization.JobOperation.delete, Guid.NewGuid());
             delete.AddFind(delete.SyncGuid);
+            delete.AddFind("Code", "it's");
             bof.Jobs.Add(delete);
             var sql = DataFactory.GetSqlQuery(DataFactory.GetCompressed(bof, Guid.NewGuid()), false);
-            Assert.Contains($"IF EXISTS(SELECT * FROM [dbo].[Product] WITH (UPDLOCK)  WHERE  [SyncGuid]=N'{delete.SyncGuid}')", sql);
-            Assert.Contains($"DELETE [dbo].[Product] WHERE  [SyncGuid]=N'{delete.SyncGuid}'", sql);
+            Assert.Contains($"IF EXISTS(SELECT * FROM [dbo].[Product] WITH (UPDLOCK)  WHERE  [SyncGuid]=N'{delete.SyncGuid}'{Environment.NewLine}\tAND [Code]='it''s')", sql);
+            Assert.Contains($"DELETE [dbo].[Product] WHERE  [SyncGuid]=N'{delete.SyncGuid}'{Environment.NewLine}\tAND [Code]='it''s'", sql);
         }
 
         [Fact]
@@ -88,7 +91,11 @@ namespace ObjectFactory.Tests
             row.AddFind(row.SyncGuid);
             row.AddFields(new System.Collections.Generic.Dictionary<string, object> { { "ID", 5L }, { "Amount", 2m } });
             job.Collections.Add(row);
+            var insert = new SerializationJob("ProductPrice", MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization.JobOperation.insert, Guid.NewGuid());
+            insert.AddField("ID", 6L);
+            job.Collections.Add(insert);
             Assert.True(bof.ValidateAndImplement());
+            Assert.Contains(insert.Fields, f => f.Name == "ID");
             var sql = DataFactory.GetSqlQuery(DataFactory.GetCompressed(bof, Guid.NewGuid()), true);
             Assert.Contains($"UPDATE [dbo].[ProductPrice] WITH (UPDLOCK) SET \n\t[Amount]+='2'\nWHERE [SyncGuid]=N'{row.SyncGuid}'", sql.Replace("\r", ""));
         }
@@ -140,14 +147,23 @@ namespace ObjectFactory.Tests
         }
 
         [Theory]
-        [InlineData("Double", 3.14159, "3.14")]
+        [InlineData("Double", 3.14159, "3.14159")]
         [InlineData("Decimal", "1234.5000", "1234.5")]
         [InlineData("DateTime", "2021-03-04T05:06:07", "2021-03-04 05:06:07")]
         [InlineData("String", "it's", "it''s")]
         [InlineData("String", null, "NULL")]
         public void ValuesAreWrittenForSql(string type, object value, string expected)
         {
-            Assert.Equal(expected, DataFactory.GetStringValue(new Field { Type = type, Value = value }));
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(expected, DataFactory.GetStringValue(new Field { Type = type, Value = value }));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

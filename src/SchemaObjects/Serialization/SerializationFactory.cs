@@ -278,7 +278,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
             }
             foreach (var jobRule in _businessObjectRuleRules.JobsRule.Job)
             {
-                if (!bypassMandatory && jobRule.IsMandatory && Jobs.All(x => x.Table != jobRule.TableName))
+                if (!bypassMandatory && jobRule.IsMandatory && Jobs.All(x => !x.Table.Equals(jobRule.TableName, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     throw new MissingJobException(jobRule.TableName + " is mandatory for this business object");
                 }
@@ -466,7 +466,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                 foreach (var ruleField in collectionItem.Fields)
                                 {
                                     // if the field is a PK and the operation is update then it cannot be updated.
-                                    if (ruleField.IsPK && j.JobOperation == JobOperation.update)
+                                    if (ruleField.IsPK && col.JobOperation == JobOperation.update)
                                     {
                                         if (col.Fields.Any(x => x.Name.ToUpper() == ruleField.Name.ToUpper()))
                                         {
@@ -541,9 +541,12 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                         else
                                         {
                                             var jobField = col.Fields.FirstOrDefault(x => x.Name.ToUpper() == ruleField.Name.ToUpper());
-                                            // Here the field must be present with a value. Only an
-                                            // all-zero Guid string triggers the default. Any other
-                                            // text is passed on as the SyncGuid to look up.
+                                            // As for the parent, an absent or null field is left
+                                            // as is. Only an all-zero Guid string triggers the
+                                            // default. Any other text is passed on as the SyncGuid
+                                            // to look up.
+                                            if (jobField == null || jobField.Value == null)
+                                                continue;
                                             if (string.IsNullOrWhiteSpace(ruleField.ForeignColumn)
                                                 || ruleField.ForeignColumn.ToLower() == "syncguid")
                                             {
@@ -757,10 +760,11 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
         /// </summary>
         private void LoadTemplateFile()
         {
-            var fs = new StreamReader(TemplateFile);
-
-            var xs = new XmlSerializer(typeof(BusinessObjectRule));
-            _businessObjectRuleRules = (BusinessObjectRule)xs.Deserialize(fs);
+            using (var fs = new StreamReader(TemplateFile))
+            {
+                var xs = new XmlSerializer(typeof(BusinessObjectRule));
+                _businessObjectRuleRules = (BusinessObjectRule)xs.Deserialize(fs);
+            }
         }
     }
 }
