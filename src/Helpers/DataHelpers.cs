@@ -52,13 +52,10 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         /// </summary>
         public static async Task<List<T>> QueryAsync<T>(string connectionString, SqlCommand sqlCommand) where T : struct
         {
-            List<T> list;
             using (SqlConnection conn = RHSqlConnectionHelper.CreateSqlConnection(connectionString))
             {
-                List<T> ts = await DataHelpers.QueryAsync<T>(conn, sqlCommand);
-                list = ts;
+                return await DataHelpers.QueryAsync<T>(conn, sqlCommand);
             }
-            return list;
         }
 
         public static async Task<List<T>> QueryAsync<T>(SqlConnection connection, string query) where T : struct
@@ -114,11 +111,6 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
                 }
 
-                catch (Exception)
-                {
-                    throw;
-                }
-
                 finally
                 {
 
@@ -168,11 +160,6 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
                 }
 
-                catch (Exception)
-                {
-                    throw;
-                }
-
                 finally
                 {
 
@@ -220,15 +207,12 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         /// </summary>
         public static async Task<List<T>> Map<T>(string connectionString, SqlCommand sqlCommand) where T : new()
         {
-            List<T> ts;
             using (SqlConnection conn = RHSqlConnectionHelper.CreateSqlConnection(connectionString))
             {
                 sqlCommand.Connection = conn;
                 await conn.OpenAsync();
-                List<T> ts1 = await DataHelpers.Map<T>(sqlCommand);
-                ts = ts1;
+                return await DataHelpers.Map<T>(sqlCommand);
             }
-            return ts;
         }
 
         public static async Task<List<T>> Map<T>(SqlTransaction transaction, string query) where T : new()
@@ -244,8 +228,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         {
             sqlCommand.Transaction = transaction;
             sqlCommand.Connection = transaction.Connection;
-            List<T> ts = await DataHelpers.Map<T>(sqlCommand);
-            return ts;
+            return await DataHelpers.Map<T>(sqlCommand);
         }
 
         /// <summary>
@@ -266,7 +249,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
                     Type type = typeof(T);
                     if (!DataHelpers.propertyDict.ContainsKey(type))
                     {
-                        DataHelpers.propertyDict[type] = type.GetProperties().Where<PropertyInfo>((PropertyInfo pInfo) => pInfo.CanWrite).ToList();
+                        DataHelpers.propertyDict[type] = type.GetProperties().Where(pInfo => pInfo.CanWrite).ToList();
                     }
                     // The matching properties are worked out once per result set, not once per
                     // row.
@@ -275,14 +258,14 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
                                  select pInfo).ToList();
                     while (await dataReader.ReadAsync())
                     {
-                        T item = Activator.CreateInstance<T>();
+                        T item = new T();
                         foreach (PropertyInfo prop in props)
                         {
                             object value = dataReader[prop.Name];
                             int dataReaderColumnIndex = dataReaderColumns.IndexOf(prop.Name.ToLower());
                             // Timestamp (rowversion) columns arrive as byte[]. A ulong property
                             // receives the converted counter value.
-                            if ((dataReaderColumnIndex < 0 ? false : dataReader.GetDataTypeName(dataReaderColumnIndex) == "timestamp"))
+                            if (dataReaderColumnIndex >= 0 && dataReader.GetDataTypeName(dataReaderColumnIndex) == "timestamp")
                             {
                                 if (prop.PropertyType == typeof(ulong))
                                 {
@@ -294,21 +277,21 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
                                 }
 
                             }
-                            else if ((prop.PropertyType.BaseType.FullName != "System.Enum" ? false : !Convert.IsDBNull(value)))
+                            else if (prop.PropertyType.BaseType.FullName == "System.Enum" && !Convert.IsDBNull(value))
                             {
                                 prop.SetValue(item, value, null);
                             }
                             else if (Convert.IsDBNull(value))
                             {
                                 // Any NULL column is written to the property as null.
-                                prop.SetValue(item, (value == DBNull.Value ? (bool?)null : (bool?)value), null);
+                                prop.SetValue(item, null, null);
                             }
                             else if (value.GetType().ToString() == "System.DateTime")
                             {
 
                                 // DateTime values are assigned directly, without going through
                                 // ChangeType.
-                                prop.SetValue(item, Convert.IsDBNull(value) ? (DateTime?)null : (DateTime?)value, null);
+                                prop.SetValue(item, value, null);
                             }
                             else
                             {
@@ -331,15 +314,12 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
 
         public static async Task<object> ExecuteScalarAsync(string connectionString, SqlCommand sqlCommand)
         {
-            object obj;
             using (SqlConnection conn = RHSqlConnectionHelper.CreateSqlConnection(connectionString))
             {
                 sqlCommand.Connection = conn;
                 await conn.OpenAsync();
-                object obj1 = await sqlCommand.ExecuteScalarAsync();
-                obj = obj1;
+                return await sqlCommand.ExecuteScalarAsync();
             }
-            return obj;
         }
 
         public static Task<object> ExecuteScalarAsync(SqlConnection connection, string query)
@@ -357,8 +337,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
             {
                 await connection.OpenAsync();
             }
-            object obj = await sqlCommand.ExecuteScalarAsync();
-            return obj;
+            return await sqlCommand.ExecuteScalarAsync();
         }
 
         public static async Task<int> ExecuteNonQueryAsync(SqlTransaction transaction, string query)
@@ -370,8 +349,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         {
             sqlCommand.Connection = transaction.Connection;
             sqlCommand.Transaction = transaction;
-            int num = await sqlCommand.ExecuteNonQueryAsync();
-            return num;
+            return await sqlCommand.ExecuteNonQueryAsync();
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace MELDADEX.Central.ObjectFactory.Helpers
         /// </summary>
         public SerializationFactory FastBuild(SerializationFactory factory, Dictionary<string, List<Guid>> entitiesSyncGuid, SqlTransaction transaction)
         {
-            foreach (JobRule jobRule in factory.BusinessObjectRules.JobsRule.Job.OrderBy((JobRule o) => o.EnforceQueryOrder))
+            foreach (JobRule jobRule in factory.BusinessObjectRules.JobsRule.Job.OrderBy(o => o.EnforceQueryOrder))
             {
                 if (!entitiesSyncGuid.ContainsKey(jobRule.TableName))
                 {
