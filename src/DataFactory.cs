@@ -31,7 +31,7 @@ namespace MELDADEX.Central.ObjectFactory
         {
             get
             {
-                CheckIsInitailize();
+                CheckIsInitialized();
                 return storeID;
             }
         }
@@ -65,7 +65,7 @@ namespace MELDADEX.Central.ObjectFactory
                 await AddJobToClient(compressedString, jobSyncGuid, destination, bof.ParentJobsSyncGuids, transaction);
         }
 
-        private static bool CheckIsInitailize()
+        private static bool CheckIsInitialized()
         {
             if (!isInitialized)
                 throw new InvalidOperationException("Please call DataFactory.Inintialize method to initializa DataFactory before using.");
@@ -476,8 +476,6 @@ namespace MELDADEX.Central.ObjectFactory
                     {
                         zip.Read(buffer, 0, buffer.Length);
                     }
-
-                    string test = Encoding.UTF8.GetString(buffer);
                 }
                 return true;
             }
@@ -664,20 +662,20 @@ END");
         public static List<string> GetGcSyncGuid(string sql)
         {
             var result = new List<string>();
-            bool isStartReplaceRowToOtherStore = false;
-            var allLine = sql.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            foreach (var current in allLine)
+            bool isInGlobalCatalogSyncGuids = false;
+            var allLines = sql.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            foreach (var current in allLines)
             {
                 if (current.StartsWith("--# BEGIN GLOBAL CATALOG SYNCGUID"))
                 {
-                    isStartReplaceRowToOtherStore = true;
+                    isInGlobalCatalogSyncGuids = true;
                     continue;
                 }
                 if (current.StartsWith("--# END GLOBAL CATALOG SYNCGUID"))
                 {
-                    isStartReplaceRowToOtherStore = false;
+                    isInGlobalCatalogSyncGuids = false;
                 }
-                if (isStartReplaceRowToOtherStore)
+                if (isInGlobalCatalogSyncGuids)
                 {
                     result.Add(current.Replace("--#", ""));
                 }
@@ -705,20 +703,11 @@ END");
         
         public static string GetCompressed(SerializationFactory bof, Guid jobSyncGuid)
         {
-            try
-            {
-                if (!bof.ValidateAndImplement(false))
-                    return string.Empty;
+            if (!bof.ValidateAndImplement(false))
+                return string.Empty;
 
-                var json = bof.GenerateJson(jobSyncGuid);
-                var compressedString = CompressString(JsonConvert.SerializeObject(new DataRootObject() { Data = json, Version = 1 }));
-
-                return compressedString;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            var json = bof.GenerateJson(jobSyncGuid);
+            return CompressString(JsonConvert.SerializeObject(new DataRootObject() { Data = json, Version = 1 }));
         }
 
         public static string GetStringValue(SchemaObjects.Deserialization.Field recordField)
@@ -767,7 +756,7 @@ END");
             if (record == null)
                 value = "NULL";
             else
-                value = record.ToString().Replace("''", "'").Replace("'", "''");
+                value = record.Replace("''", "'").Replace("'", "''");
             return value;
         }
 
@@ -902,7 +891,7 @@ END");
                         var lastRecordField = job.Record.Fields.LastOrDefault();
                         foreach (var recordField in job.Record.Fields)
                         {
-                            if (CanProcessServerJob(isServerSide, recordField))
+                            if (IsLeftOutOnStoreSide(isServerSide, recordField))
                                 continue;
                             var fieldOperation = recordField.DeltaOperation ?? "=";
                             if (recordField.ForeignKey == null)
@@ -999,7 +988,7 @@ END");
                                 var fieldOperation = recordField.DeltaOperation ?? "=";
                                 if (recordField.ForeignKey == null)
                                 {
-                                    if (CanProcessServerJob(isServerSide, recordField))
+                                    if (IsLeftOutOnStoreSide(isServerSide, recordField))
                                         continue;
 
                                     if (recordField.Name.ToUpper() == "ID")
@@ -1054,7 +1043,7 @@ END");
                             }
                             if (job.BypassOperationIfNotExists)
                             {
-                                query += Environment.NewLine + @"END"; ;
+                                query += Environment.NewLine + @"END";
                             }
                             query += Environment.NewLine + " COMMIT TRANSACTION";
 
@@ -1073,7 +1062,7 @@ END");
                         var lastRecordField = job.Record.Fields.LastOrDefault();
                         foreach (var recordField in job.Record.Fields)
                         {
-                            if (CanProcessServerJob(isServerSide, recordField))
+                            if (IsLeftOutOnStoreSide(isServerSide, recordField))
                                 continue;
                             if (recordField.Name.ToUpper() == "ID")
                                 fieldName += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
@@ -1136,7 +1125,7 @@ END");
                             var lastRecordField = record.Fields.LastOrDefault();
                             foreach (var recordField in record.Fields)
                             {
-                                if (CanProcessServerJob(isServerSide, recordField))
+                                if (IsLeftOutOnStoreSide(isServerSide, recordField))
                                     continue;
                                 if (recordField.Name.ToUpper() == "ID")
                                     fieldName += Environment.NewLine + "--# BEGIN SERVER JOBS ONLY-";
@@ -1209,7 +1198,7 @@ END");
             return queriesList;
         }
 
-        private static bool CanProcessServerJob(bool isServerSide, SchemaObjects.Deserialization.Field recordField)
+        private static bool IsLeftOutOnStoreSide(bool isServerSide, SchemaObjects.Deserialization.Field recordField)
         {
             if(!isServerSide && recordField.Name.ToUpper() == "ID" && recordField.Value != null && recordField.Value is long  && recordField.IsPK)
             {
