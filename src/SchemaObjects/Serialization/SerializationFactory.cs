@@ -8,7 +8,6 @@ using MELDADEX.Central.ObjectFactory.Exceptions;
 using MELDADEX.Central.ObjectFactory.Helpers;
 using MELDADEX.Central.ObjectFactory.Rules.Validator;
 using MELDADEX.Central.ObjectFactory.SchemaObjects.Deserialization;
-#pragma warning disable 660,661
 
 namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
 {
@@ -18,7 +17,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
     /// </summary>
     public class SerializationFactory
     {
-        private BusinessObjectRule _businessObjectRuleRules;
+        private BusinessObjectRule _businessObjectRules;
         /// <summary>
         /// Set only after ValidateAndImplement runs to the end. Later calls return true at once and
         /// skip all checks. A second pass would fail on its own output: read-only fields it added
@@ -32,7 +31,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
         /// </summary>
         public string ParentJobsSyncGuids { get; private set; }
         public string TemplateFile { get; private set; }
-        public BusinessObjectRule BusinessObjectRules { get { return _businessObjectRuleRules; } }
+        public BusinessObjectRule BusinessObjectRules { get { return _businessObjectRules; } }
 
         public List<Job> Jobs { get; private set; } = new List<Job>();
         public List<GlobalCatalog> GlobalCatalogs { get; set; } = new List<GlobalCatalog>();
@@ -82,7 +81,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
         {
             var bo = new Deserialization.BusinessObject
             {
-                BoName = _businessObjectRuleRules.Name,
+                BoName = _businessObjectRules.Name,
                 DbVersion = "1.0.0",
                 SoftwareVersion = "1.0.0",
                 Version = "1.0.0",
@@ -90,7 +89,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                 
             };
             // A blank Destination leaves the property null instead of writing whitespace.
-            if(!string.IsNullOrWhiteSpace(_businessObjectRuleRules.Destination)) { bo.Destination = _businessObjectRuleRules.Destination; }
+            if(!string.IsNullOrWhiteSpace(_businessObjectRules.Destination)) { bo.Destination = _businessObjectRules.Destination; }
             
             // An empty or null list leaves the section null instead of creating an empty list.
             if (Prerequisites != null && Prerequisites.Any())
@@ -163,10 +162,9 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                                 Fields = new List<Deserialization.Field>()
                             }
                         };
-                        var job1 = colJob;
-                        AddRecord(collection, job1);
+                        AddRecord(collection, colJob);
                         
-                        bo.SyncJob.Jobs.JobList.Add(job1);
+                        bo.SyncJob.Jobs.JobList.Add(colJob);
                     }
             }
 
@@ -276,7 +274,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
             if (!bypassMandatory) {
                 InitialCheck();
             }
-            foreach (var jobRule in _businessObjectRuleRules.JobsRule.Job)
+            foreach (var jobRule in _businessObjectRules.JobsRule.Job)
             {
                 if (!bypassMandatory && jobRule.IsMandatory && Jobs.All(x => !x.Table.Equals(jobRule.TableName, StringComparison.InvariantCultureIgnoreCase)))
                 {
@@ -284,8 +282,8 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
                 }
                 // Jobs are matched to a rule by table and operation name, ignoring case. A job
                 // with no matching rule is left untouched and is still serialized.
-                var job = Jobs.Where(x => x.Table.Equals(jobRule.TableName,StringComparison.InvariantCultureIgnoreCase) && x.JobOperation.ToString().Equals(jobRule.Operation,StringComparison.InvariantCultureIgnoreCase));
-                foreach (var j in job)
+                var matchingJobs = Jobs.Where(x => x.Table.Equals(jobRule.TableName,StringComparison.InvariantCultureIgnoreCase) && x.JobOperation.ToString().Equals(jobRule.Operation,StringComparison.InvariantCultureIgnoreCase));
+                foreach (var j in matchingJobs)
                 {
                     // Rule settings always overwrite what the caller set on the job.
                     j.EnforceQueryOrder = jobRule.EnforceQueryOrder;
@@ -610,13 +608,11 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
         /// </summary>
         public SerializationFactory CloneToBlank()
         {
-            var cS = new SerializationFactory
+            return new SerializationFactory
             {
                 TemplateFile = TemplateFile,
-                _businessObjectRuleRules = _businessObjectRuleRules != null ? _businessObjectRuleRules.Clone() : null
+                _businessObjectRules = _businessObjectRules != null ? _businessObjectRules.Clone() : null
             };
-
-            return cS;
         }
 
         /// <summary>
@@ -763,7 +759,7 @@ namespace MELDADEX.Central.ObjectFactory.SchemaObjects.Serialization
             using (var fs = new StreamReader(TemplateFile))
             {
                 var xs = new XmlSerializer(typeof(BusinessObjectRule));
-                _businessObjectRuleRules = (BusinessObjectRule)xs.Deserialize(fs);
+                _businessObjectRules = (BusinessObjectRule)xs.Deserialize(fs);
             }
         }
     }
